@@ -40,8 +40,7 @@ public class SMSSender
             string host = "google.com";
 
             Ping ping = new Ping();
-            // Uses a 10 ms timeout, so a slow but working connection can report false.
-            PingReply reply = ping.Send(host, 10);
+            PingReply reply = ping.Send(host);
             return reply.Status == IPStatus.Success;
         }
         catch (Exception ex)
@@ -130,14 +129,14 @@ public class SMSSender
                         // marked IsSend=-1 with an invalid-number remark.
                         if (Util.GetString(dr["MOBILE_NO"]).Length == 10)
                         {
+                            // The templates store '&' as '~', and it is restored before the
+                            // placeholders are filled, so a '~' inside the message text or the
+                            // credentials stays as it is.
+                            apilink = apilink.Replace("~", "&");
                             apilink = apilink.Replace("MOBILENO", Util.GetString(dr["MOBILE_NO"]));
                             apilink = apilink.Replace("SMSTEXT", Util.GetString(dr["SMS_TEXT"]));
                             apilink = apilink.Replace("USERNAME", Util.GetString(dtSMS_AccDet.Rows[0]["UserName"]));
                             apilink = apilink.Replace("PASSWORD", Util.GetString(dtSMS_AccDet.Rows[0]["UserPassword"]));
-                            // The templates store '&' as '~', and it is restored after the
-                            // placeholders are filled. As a result, a '~' inside the message text
-                            // or the credentials also becomes '&'.
-                            apilink = apilink.Replace("~", "&");
 
                             if (dr["LabNo"].ToString() != "")
                             {
