@@ -34,7 +34,8 @@ public static class TestDb
 
     /// <summary>
     /// Empties the queue and the tests, makes the stand-in's setup row of stubs/setup.sql the active
-    /// one and marks the given lab numbers as having an approved test.
+    /// one and marks the given lab numbers as having an approved test. SavingPath is made, as load()
+    /// makes it before the first pass.
     /// </summary>
     public static void Reset(params string[] approvedLabNos)
     {
@@ -44,6 +45,7 @@ public static class TestDb
             Sql("insert into lab_test (LabNo, IsApproved) values (@p0, 1)", labNo);
         }
         File.Delete(SentFile);
+        Directory.CreateDirectory(Util.getApp("SavingPath"));
     }
 
     public static long Queue(string mobileNo, string text, string labNo, int isSend = 0, int hoursOld = 0)
