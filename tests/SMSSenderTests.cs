@@ -12,10 +12,7 @@ public class SMSSenderTests
     public void LoadCreatesSavingPathRunsAtOnceThenOnEachTickUntilStopped()
     {
         TestDb.Reset();
-        if (Directory.Exists(Util.getApp("SavingPath")))
-        {
-            Directory.Delete(Util.getApp("SavingPath"), true);
-        }
+        Directory.Delete(Util.getApp("SavingPath"), true);
         long first = TestDb.Queue("987654321", "first", "L1");
         AppDomain domain = TestDb.DomainWith("SyncInterval", "3000");
         try
