@@ -131,10 +131,11 @@ public class SMSSender
                         {
                             // The templates store '&' as '~', and it is restored before the
                             // placeholders are filled, so a '~' inside the message text or the
-                            // credentials stays as it is.
+                            // credentials stays as it is. The message text is escaped, so that an
+                            // '&', '#', '+' or space in it reaches the API as written.
                             apilink = apilink.Replace("~", "&");
                             apilink = apilink.Replace("MOBILENO", Util.GetString(dr["MOBILE_NO"]));
-                            apilink = apilink.Replace("SMSTEXT", Util.GetString(dr["SMS_TEXT"]));
+                            apilink = apilink.Replace("SMSTEXT", Uri.EscapeDataString(Util.GetString(dr["SMS_TEXT"])));
                             apilink = apilink.Replace("USERNAME", Util.GetString(dtSMS_AccDet.Rows[0]["UserName"]));
                             apilink = apilink.Replace("PASSWORD", Util.GetString(dtSMS_AccDet.Rows[0]["UserPassword"]));
 
@@ -147,7 +148,7 @@ public class SMSSender
                                 {
                                     string ReportLink = Util.GetString(dtSMS_AccDet.Rows[0]["ReportLink"]);
                                     ReportLink = ReportLink.Replace("~", "&");
-                                    ReportLink = ReportLink.Replace("TEST_ID", Util.Encrypt(TestID));
+                                    ReportLink = ReportLink.Replace("TEST_ID", Uri.EscapeDataString(Util.Encrypt(TestID)));
 
                                     // The file name is the encrypted lab number plus the setup
                                     // prefix, so a repeat for the same lab number overwrites the
@@ -316,7 +317,7 @@ public class SMSSender
         {
             // This setting is process-wide and is also changed by SendSMSNEW, so whichever method
             // runs last decides the protocols used for later requests.
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             var client = new WebClient();
 
@@ -381,10 +382,10 @@ public class SMSSender
                 // AuthKey app setting.
                 HttpWReq.Headers.Add("Authentication", Util.getApp("AuthKey").ToString());
 
-                Stream stream = HttpWReq.GetRequestStream();
-                stream.Write(data, 0, data.Length);
-                stream.Close();
-                stream.Dispose();
+                using (Stream stream = HttpWReq.GetRequestStream())
+                {
+                    stream.Write(data, 0, data.Length);
+                }
                 // A non-2xx status makes GetResponse throw, and that exception reaches the caller,
                 // which records the row as failed.
                 using (HttpWebResponse response = (HttpWebResponse)HttpWReq.GetResponse())

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using Xunit;
 
 /// <summary>
@@ -16,17 +17,19 @@ public class SendTests
     public void UrlModeSavesEachReportAndSendsItsLink()
     {
         TestDb.Reset("L100", "L200");
-        long first = TestDb.Queue("9876543210", "Report~ready", "L100");
+        // Test id 4 encrypts to a text with a '+' in it.
+        TestDb.Sql("update lab_test set Test_ID=4 where LabNo='L100'");
+        long first = TestDb.Queue("9876543210", "Report~ready: A+B & C #1", "L100");
         long second = TestDb.Queue("9876543211", "Second report", "L200");
         new SMSSender().sendSMS();
 
         Assert.Equal("1 Success", TestDb.Status(first));
         Assert.Equal("1 Success", TestDb.Status(second));
-        Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(Util.getApp("SavingPath"), PdfName("L100"))));
+        Assert.Contains("(Lab report of test " + Util.Encrypt("4") + ")", File.ReadAllText(Path.Combine(Util.getApp("SavingPath"), PdfName("L100"))));
         Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(Util.getApp("SavingPath"), PdfName("L200"))));
         Assert.Equal(new[]
         {
-            "9876543210\tReport~ready\thttp://127.0.0.1:8095/reports/" + PdfName("L100"),
+            "9876543210\tReport~ready: A+B & C #1\thttp://127.0.0.1:8095/reports/" + PdfName("L100"),
             "9876543211\tSecond report\thttp://127.0.0.1:8095/reports/" + PdfName("L200")
         }, File.ReadAllLines(TestDb.SentFile));
     }
@@ -62,6 +65,7 @@ public class SendTests
         long noPdf = TestDb.Queue("9876543210", "report", "L100");
         new SMSSender().sendSMS();
         Assert.Equal("-4 Lab Report not found", TestDb.Status(noPdf));
+        Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
 
         TestDb.Reset("L100");
         TestDb.Sql("update sms_whatsapp_setup set UserPassword='wrong'");
