@@ -16,9 +16,10 @@ public class SendTests
     [Fact]
     public void UrlModeSavesEachReportAndSendsItsLink()
     {
-        TestDb.Reset("L100", "L200");
-        // Test id 4 encrypts to a text with a '+' in it.
-        TestDb.Sql("update lab_test set Test_ID=4 where LabNo='L100'");
+        TestDb.Reset();
+        // Test id 4 encrypts to a text with a '+' in it. L200 is added after it, so the counter
+        // gives L200 a free id.
+        TestDb.Sql("insert into lab_test (Test_ID, LabNo, IsApproved) values (4, 'L100', 1); insert into lab_test (LabNo, IsApproved) values ('L200', 1)");
         long first = TestDb.Queue("9876543210", "Report~ready: A+B & C #1", "L100");
         long second = TestDb.Queue("9876543211", "Second report", "L200");
         new SMSSender().sendSMS();
