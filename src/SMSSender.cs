@@ -2,10 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Data;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Timers;
 using MySql.Data.MySqlClient;
@@ -372,7 +370,7 @@ public class SMSSender
                 HttpWReq.Timeout = 30000;
                 HttpWReq.ReadWriteTimeout = 30000;
 
-                byte[] data = System.Text.Encoding.UTF8.GetBytes(PostData);
+                byte[] data = Encoding.UTF8.GetBytes(PostData);
                 HttpWReq.ContentType = "application/json; encoding=utf-8";
                 HttpWReq.MediaType = "application/json";
                 HttpWReq.ContentLength = data.Length;
@@ -390,7 +388,6 @@ public class SMSSender
                 // which records the row as failed.
                 using (HttpWebResponse response = (HttpWebResponse)HttpWReq.GetResponse())
                 {
-                    var statusCode = (int)response.StatusCode;
                     using (StreamReader streamReader = new StreamReader(response.GetResponseStream()))
                     {
                         responseFromServer = streamReader.ReadToEnd();
