@@ -108,7 +108,7 @@ public class SMSSender
             string SMS_ID_New = string.Empty;
             string SMS_Error_New = string.Empty;
             DataLog dl = new DataLog();
-            string AddedBy = "";
+            string APIResponse = "";
             if (dtSMSList != null && dtSMSList.Rows.Count > 0)
             {
                 DataTable dtSMS_AccDet = db.GetDataTable(@" SELECT * from sms_whatsapp_setup where IsActive=1 limit 1; ");
@@ -161,16 +161,16 @@ public class SMSSender
                                     {
                                         apilink = apilink.Replace("LabReport", FileLink);
                                         PostData = PostData.Replace("LabReport", FileLink);
-                                        AddedBy = SendSMSNEW(apilink, PostData);
+                                        APIResponse = SendSMSNEW(apilink, PostData);
 
                                         // SendSMSNEW returns the raw response body, so only a body
                                         // of exactly "-1" counts as an API failure. Any other
                                         // response, including an error message, is treated as
                                         // success.
-                                        if (AddedBy != "-1")
+                                        if (APIResponse != "-1")
                                         {
                                             dl.strPrefix = "Success";
-                                            dl.GeneralLog("  MobileNo > " + dr["MOBILE_NO"].ToString() + ", LabNo > " + dr["LabNo"].ToString() + ", TestID > " + TestID + ", SMS_ID > " + Util.GetString(dr["SMS_ID"]) + " --  APIResonse > " + AddedBy + " :: " + DateTime.Now);
+                                            dl.GeneralLog("  MobileNo > " + dr["MOBILE_NO"].ToString() + ", LabNo > " + dr["LabNo"].ToString() + ", TestID > " + TestID + ", SMS_ID > " + Util.GetString(dr["SMS_ID"]) + " --  APIResonse > " + APIResponse + " :: " + DateTime.Now);
 
                                             // Successful IDs are collected as a quoted,
                                             // comma-separated list, for example 'A1','B2'. They
@@ -415,8 +415,8 @@ public class SMSSender
     {
         try
         {
-            string strSQL_Cust = " update sms_whatsapp set IsSend=1, remark='Success', dtSent=NOW() where SMS_ID in (" + SMSID_List + ")";
-            db.ExecuteDML(strSQL_Cust);
+            string strSQL = " update sms_whatsapp set IsSend=1, remark='Success', dtSent=NOW() where SMS_ID in (" + SMSID_List + ")";
+            db.ExecuteDML(strSQL);
         }
         catch (Exception ex)
         {
@@ -432,8 +432,8 @@ public class SMSSender
         {
             // Rows that threw share IsSend=-1 with invalid numbers; only the remark 'Failed' tells
             // them apart.
-            string strSQL_Cust = " update sms_whatsapp set IsSend=-1 , remark='Failed', dtSent=NOW() where SMS_ID in (" + Error_List + ")";
-            db.ExecuteDML(strSQL_Cust);
+            string strSQL = " update sms_whatsapp set IsSend=-1 , remark='Failed', dtSent=NOW() where SMS_ID in (" + Error_List + ")";
+            db.ExecuteDML(strSQL);
         }
         catch (Exception ex)
         {
